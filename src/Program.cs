@@ -70,6 +70,9 @@ namespace ConsoleApplication1
             if (eventArgs.BluetoothAddress == 221661906381440) //Update if needed: 221661906381440 = our HM-10
             {
 				Console.WriteLine("Device found! (1/2)");
+                // Stopping before the connection is awaited keeps further advertisements from
+                // starting another connection and another output file.
+                watcher.Stop(); //Stop watcher from listening out for advertisements
 				device = await BluetoothLEDevice.FromBluetoothAddressAsync(eventArgs.BluetoothAddress);
 
                 //Runs after connecting to device
@@ -79,9 +82,6 @@ namespace ConsoleApplication1
                 }
 
                 Console.WriteLine("Device connected! (2/2)");
-                // Stopping here keeps further advertisements from starting another connection and
-                // another output file.
-                watcher.Stop(); //Stop watcher from listening out for advertisements
 				initialiseFile(); //Initialise the output file
                 read(); //Configure specific GATT service and characteristics
             }
@@ -230,8 +230,9 @@ namespace ConsoleApplication1
 			Console.WriteLine("Initialising file....(1/3)");
 			// Creates or overwrites data.cdz on the desktop. The writer stays open until
 			// finaliseFile closes it.
-			file = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\data.cdz");
-			Console.WriteLine("Initialising file....(2/3) PATH: " + file);
+			string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "data.cdz");
+			file = new StreamWriter(path);
+			Console.WriteLine("Initialising file....(2/3) PATH: " + path);
 
 			//Create the header that specifies we've used the CDZ file format. The extra tags are for metadata about sensors and data.
 			file.WriteLine("<CDZ_header>");
@@ -248,9 +249,9 @@ namespace ConsoleApplication1
 
 		private void append(string value)
 		{
-			// counter cycles 0 to 10. Values at counts 0 to 8 get a trailing comma and the value
-			// at 9 gets none, so one line holds ten values, e.g. "a,b,c,d,e,f,g,h,i,j". At 10 the
-			// line is flushed and counter resets.
+			// counter cycles 0 to 9. Values at counts 0 to 8 get a trailing comma and the value
+			// at 9 gets none, so one line holds ten values, e.g. "a,b,c,d,e,f,g,h,i,j". At 9 the
+			// line is written and counter resets, so the next value starts a new line.
 			if (counter == 0) //If this is the first loop iteration or we reset the counter to zero, then...
 			{
 				sb = new StringBuilder(); //Create a new line buffer
@@ -258,8 +259,7 @@ namespace ConsoleApplication1
 				counter++;
 			}
 			//After collecting ten values, write the line into the file and reset the counter
-			else if (counter == 10) { writeLine(sb); counter = 0; }
-			else if (counter == 9) { sb.Append(value); counter++; } //The last value of a line gets no trailing comma.
+			else if (counter == 9) { sb.Append(value); writeLine(sb); counter = 0; } //The last value of a line gets no trailing comma.
 			else { sb.Append(value + ","); counter++; }
 		}
 
