@@ -30,8 +30,10 @@ namespace ConsoleApplication1
         {
             Program program = new Program();
             // Keeps the process alive while the watcher and GATT callbacks run. Environment.Exit
-            // in finaliseFile ends the process even while this call is still waiting.
+            // in finaliseFile ends the process even while this call is still waiting. Enter ends
+            // the run early, finalising the file once it is open.
             Console.ReadLine();
+            if (program.file != null) program.finaliseFile();
         }
 
         public Program() //Sets up a watcher to await our connection
@@ -113,6 +115,11 @@ namespace ConsoleApplication1
                 }
             }
             //Up to this point, only one service should be specified with the target UUID.
+            if (UartServices == null)
+            {
+                Console.WriteLine("UART Service not found.");
+                return;
+            }
             Console.WriteLine("UART Service found.");
 
             //Get characteristics
@@ -145,7 +152,7 @@ namespace ConsoleApplication1
                 Console.WriteLine($"{j} : {particularCharacteristics[j].CharacteristicProperties} : {particularCharacteristics[j].Uuid}");
 
             //Find the character we actually want.
-            while (loop == true) //Leave loop when discovered
+            while (loop == true && index < particularCharacteristics.Count) //Leave loop when discovered or at the end of the list
             {
                 // Stops at the first characteristic whose UUID matches, leaving it in the field
                 // used by the subscription step.
@@ -156,7 +163,12 @@ namespace ConsoleApplication1
                 }
                 index++; //Move forward.
             }
-            //Up to this point: The device characteristic has been set
+            //Up to this point: The device characteristic has been set, if it was found
+            if (characteristic == null)
+            {
+                Console.WriteLine("'Read' characteristic not found.");
+                return;
+            }
             Console.WriteLine($"'Read' characteristic found.");
 
             //Check the operations we can actually read from this characteristic
