@@ -124,7 +124,6 @@ namespace ConsoleApplication1
 
             //Get characteristics
 			Console.WriteLine("Retrieving UART characteristics....");
-			GattDeviceService service = UartServices;
             IReadOnlyList<GattCharacteristic> results = null;
 
             //Repeatedly attempt to get characteristic until success
@@ -132,7 +131,7 @@ namespace ConsoleApplication1
             {
                 try
                 {
-                    results = service.GetAllCharacteristics();
+                    results = UartServices.GetAllCharacteristics();
                     break; //If that worked, break the cycle.
                 }
                 catch (System.IO.IOException) {} //On timeout, retry
@@ -142,23 +141,21 @@ namespace ConsoleApplication1
             //Check which characteristics are present, and if they have their 'read' flag set. If so, subscribe to them.
             Console.WriteLine("Checking for 'Read' characteristic....");
             bool loop = true;
-            IReadOnlyList<GattCharacteristic> particularCharacteristics = results;
-            bool subscribedToRead = true;
             int index = 0;
 
             //Step through each characteristic. Find the one we want by comparing the keys. If discovered, assign it to the device characteristic.
             int j;
-            for (j = 0; j < particularCharacteristics.Count; j++)
-                Console.WriteLine($"{j} : {particularCharacteristics[j].CharacteristicProperties} : {particularCharacteristics[j].Uuid}");
+            for (j = 0; j < results.Count; j++)
+                Console.WriteLine($"{j} : {results[j].CharacteristicProperties} : {results[j].Uuid}");
 
             //Find the character we actually want.
-            while (loop == true && index < particularCharacteristics.Count) //Leave loop when discovered or at the end of the list
+            while (loop == true && index < results.Count) //Leave loop when discovered or at the end of the list
             {
                 // Stops at the first characteristic whose UUID matches, leaving it in the field
                 // used by the subscription step.
-                if (particularCharacteristics[index].Uuid == targetChar_UartRead) //Compare keys
+                if (results[index].Uuid == targetChar_UartRead) //Compare keys
                 {
-                    characteristic = particularCharacteristics[index];  //If we've found a match, assign it to the device characteristic
+                    characteristic = results[index];  //If we've found a match, assign it to the device characteristic
                     loop = false;
                 }
                 index++; //Move forward.
@@ -176,7 +173,6 @@ namespace ConsoleApplication1
 
             //Check 'Read' flag
             Console.WriteLine($"Checking 'Read' flag....");
-            var properties = characteristic.CharacteristicProperties; //Boilerplate. Get characteristic properties
 			if (characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Read)) //If this characteristic has the "Read" flag set, then...  
             {
                 //On to the listening bit!
@@ -188,14 +184,12 @@ namespace ConsoleApplication1
                 // Repeats the descriptor write until the device reports Success. The handler is
                 // attached only on success and the loop breaks right after, so it is attached
                 // once.
-                while (subscribedToRead == true)
+                while (true)
                 {
                     try
                     {
                         //Request notifications
-                        var status = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
-                        var status2 = status;
-                        GattCommunicationStatus result = status2;
+                        GattCommunicationStatus result = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
                         //Subscribe
                         if (result == GattCommunicationStatus.Success) //If succeeded with writing our sub request, then
@@ -215,8 +209,7 @@ namespace ConsoleApplication1
                     catch (Exception ex)
                     {
                         //Catch any exceptions
-                        Exception e = ex;
-                        Console.WriteLine(e);
+                        Console.WriteLine(ex);
                     }
                 }
 				Console.WriteLine("Reading data....(2/2)");
