@@ -102,7 +102,7 @@ namespace ConsoleApplication1
 			Guid targetSVC_Uart = new Guid("6E400001-B5A3-F393-E0A9-E50E24DCCA9E");
             Guid targetChar_UartRead = new Guid("6E400003-B5A3-F393-E0A9-E50E24DCCA9E"); //Read characteristic on the UART service
             IReadOnlyList<GattDeviceService> gattServices = device.GattServices; //Get the BTLE device GATT services
-            GattDeviceService UartServices = null;
+            GattDeviceService uartService = null;
 
             //Find our targetted Uart service
             for (int i = 0; i < gattServices.Count; i++) //Loop through all our GATT services to get a match
@@ -110,12 +110,12 @@ namespace ConsoleApplication1
                 Console.WriteLine(gattServices[i].Uuid);
                 if (gattServices[i].Uuid == targetSVC_Uart) //Loop through until we find one that matches
                 {
-                    UartServices = gattServices[i];
+                    uartService = gattServices[i];
                     break;
                 }
             }
             //Up to this point, only one service should be specified with the target UUID.
-            if (UartServices == null)
+            if (uartService == null)
             {
                 Console.WriteLine("UART Service not found.");
                 return;
@@ -131,7 +131,7 @@ namespace ConsoleApplication1
             {
                 try
                 {
-                    results = UartServices.GetAllCharacteristics();
+                    results = uartService.GetAllCharacteristics();
                     break; //If that worked, break the cycle.
                 }
                 catch (System.IO.IOException) {} //On timeout, retry
