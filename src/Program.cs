@@ -30,8 +30,8 @@ namespace ConsoleApplication1
         {
             Program program = new Program();
             // Keeps the process alive while the watcher and GATT callbacks run. Environment.Exit
-            // in finaliseFile ends the process even while this call is still waiting. Enter ends
-            // the run early, finalising the file once it is open.
+            // in finaliseFile ends the process even while this call is still waiting.
+            // Enter ends the run early, finalising the file once it is open.
             Console.ReadLine();
             if (program.file != null) program.finaliseFile();
         }
@@ -72,8 +72,8 @@ namespace ConsoleApplication1
             if (eventArgs.BluetoothAddress == 221661906381440) //Update if needed: 221661906381440 = our HM-10
             {
 				Console.WriteLine("Device found! (1/2)");
-                // Stopping before the connection is awaited keeps further advertisements from
-                // starting another connection and another output file.
+                // Stopping here keeps further advertisements from starting another connection and
+                // another output file.
                 watcher.Stop(); //Stop watcher from listening out for advertisements
 				device = await BluetoothLEDevice.FromBluetoothAddressAsync(eventArgs.BluetoothAddress);
 
